@@ -123,9 +123,9 @@ namespace SelviNex
             string complet;
             try { complet = Path.GetFullPath(Path.Combine(Racine, r)); }
             catch { return null; }
-            // The trailing backslash keeps a sibling folder sharing the prefix out: with Racine
+            // The trailing separator keeps a sibling folder sharing the prefix out: with Racine
             // C:\Jeu, C:\Jeu2\x fails.
-            if (!complet.StartsWith(Racine + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+            if (!complet.StartsWith(Racine + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
             return complet.TrimEnd('\\');
         }
 

@@ -127,6 +127,17 @@ namespace SelviNex
 
         private static string OuiNon(bool b) { return b ? "oui" : "non"; }
 
+        /// <summary>Le DPI de l'écran du contrôle, ou 96 là où le runtime n'a pas DeviceDpi (Mono).</summary>
+        public static int Ppp(System.Windows.Forms.Control c)
+        {
+            try { return LirePpp(c); }
+            catch (MissingMethodException) { return 96; }
+        }
+
+        // A part : l'absence de DeviceDpi se signale à la compilation de la méthode qui le lit.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int LirePpp(System.Windows.Forms.Control c) { return c.DeviceDpi; }
+
         [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr valeur);
         [DllImport("user32.dll")] static extern IntPtr GetWindowDpiAwarenessContext(IntPtr h);
         [DllImport("user32.dll")] static extern int GetAwarenessFromDpiAwarenessContext(IntPtr valeur);

@@ -162,6 +162,26 @@ namespace SelviNex
         public string vu = "";                 // la dernière fois que le lanceur l'a vu sur le disque
     }
 
+    /// <summary>Les choix d'envoi retenus pour un projet Unreal (clé : la racine de l'éditeur).</summary>
+    public class PrefUnreal
+    {
+        public string skeleton = "";
+        public string folder = "";
+        public bool root = false;
+        public string target = "";
+    }
+
+    /// <summary>Une préparation d'un projet Unreal, avec ses copies, pour pouvoir l'annuler.</summary>
+    public class PreparationUnreal
+    {
+        public string uproject = "";
+        public string ini = "";
+        public string date = "";
+        public string uprojectBak;            // null : le .uproject n'a pas été touché
+        public string iniBak;                 // null : le .ini n'a pas été copié
+        public bool iniCree = false;          // le .ini n'existait pas
+    }
+
     public class LigneJournal
     {
         public bool ok;

@@ -17,7 +17,7 @@ namespace SelviNex
             env = environnement;
             Text = "AUREO";
             // Scaled from 96 DPI, so at 144 DPI the window opens at 1500 by 1140 pixels.
-            Size = new Size((int)Math.Round(1000 * DeviceDpi / 96.0), (int)Math.Round(760 * DeviceDpi / 96.0));
+            Size = new Size((int)Math.Round(1000 * Essai.Ppp(this) / 96.0), (int)Math.Round(760 * Essai.Ppp(this) / 96.0));
             StartPosition = FormStartPosition.CenterParent;
             Icon = parent.Icon;
             vue = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };

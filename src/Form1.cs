@@ -74,7 +74,7 @@ namespace SelviNex
         /// </summary>
         int Bord { get { return E(6); } }
         /// <summary>Virtual pixel, scaled according to the DPI of the screen.</summary>
-        int E(int px) { return (int)Math.Round(px * DeviceDpi / 96.0); }
+        int E(int px) { return (int)Math.Round(px * Essai.Ppp(this) / 96.0); }
 
         public Form1()
         {

@@ -310,9 +310,9 @@ namespace SelviNex
         // (zip-slip) : AUREO vient du réseau, il n'y a pas de raison d'avoir confiance.
         public static void DecompresserSansDanger(string zip, string destination)
         {
-            // The trailing backslash makes the prefix test exact: "C:\dest\" does not match
+            // The trailing separator makes the prefix test exact: "C:\dest\" does not match
             // "C:\dest2\file".
-            string root = Path.GetFullPath(destination).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(root);
             using (var z = ZipFile.OpenRead(zip))
                 foreach (var e in z.Entries)
@@ -340,10 +340,10 @@ namespace SelviNex
             // Example: source C:\d\aureo_x with file C:\d\aureo_x\AUREO\a.dll gives
             // destination\AUREO\a.dll.
             foreach (string d in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(Path.Combine(destination, d.Substring(source.Length).TrimStart('\\')));
+                Directory.CreateDirectory(Path.Combine(destination, d.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar)));
             foreach (string f in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
-                string cible = Path.Combine(destination, f.Substring(source.Length).TrimStart('\\'));
+                string cible = Path.Combine(destination, f.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(cible));
                 // un fichier en lecture seule refuserait d'être écrasé
                 if (File.Exists(cible)) File.SetAttributes(cible, FileAttributes.Normal);
@@ -446,7 +446,7 @@ namespace SelviNex
                     foreach (string f in Directory.GetFiles(temp, "*", SearchOption.AllDirectories))
                     {
                         // Same mapping as CopierArbre: Racine plus the path inside the zip.
-                        string cible = Path.Combine(Config.Racine, f.Substring(temp.Length).TrimStart('\\'));
+                        string cible = Path.Combine(Config.Racine, f.Substring(temp.Length).TrimStart(Path.DirectorySeparatorChar));
                         Directory.CreateDirectory(Path.GetDirectoryName(cible));
                         if (File.Exists(cible))
                         {

@@ -1,0 +1,13 @@
+# Sourced by lancer.sh and tester.sh: setup, the site stand-in, a display, and Mono's path mapping.
+racine=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
+"$racine/preparer.sh" >&2
+"$racine/stubs/site/demarrer.sh"
+if [ -z "${DISPLAY:-}" ]; then
+  if [ ! -e /tmp/.X11-unix/X99 ]; then
+    Xvfb :99 -screen 0 1600x1000x24 -nolisten tcp >/tmp/xvfb-99.log 2>&1 &
+    for _ in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+  fi
+  export DISPLAY=:99
+fi
+# Backslashes in the launcher's paths are taken as separators.
+export MONO_IOMAP=all
