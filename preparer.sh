@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
-# Setup step, idempotent: Mono with Windows Forms, Xvfb, the Windows Forms section that Mono's
+# Setup step, idempotent: Mono with Windows Forms, Xvfb with a window manager (openbox: without
+# one, Mono can't minimize or maximize a window), the Windows Forms section that Mono's
 # machine.config lacks, and the site stand-in's certificate and host name (stubs/site).
 set -euo pipefail
 
-paquets=(mono-devel libmono-system-windows-forms4.0-cil libmono-system-management4.0-cil xvfb xauth ca-certificates-mono)
+paquets=(mono-devel libmono-system-windows-forms4.0-cil libmono-system-management4.0-cil xvfb xauth openbox ca-certificates-mono)
 manquants=()
 for p in "${paquets[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || manquants+=("$p")
