@@ -14,5 +14,7 @@ if [ -z "${DISPLAY:-}" ]; then
   fi
   export DISPLAY=:99
 fi
+# The Explorer stand-in comes first.
+export PATH="$racine/stubs/bin:$PATH"
 # Backslashes in the launcher's paths are taken as separators.
 export MONO_IOMAP=all

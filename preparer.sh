@@ -35,3 +35,6 @@ if ! cmp -s "$dossier/galrotorstudio.fr.crt" /usr/local/share/ca-certificates/ga
   cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null
 fi
 grep -q 'galrotorstudio\.fr' /etc/hosts || echo '127.0.0.1 galrotorstudio.fr' >> /etc/hosts
+
+# The site stand-in's catalogue and product zips.
+"$(dirname "$0")/stubs/site/construire.sh"

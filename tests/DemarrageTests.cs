@@ -15,7 +15,7 @@ namespace SelviNex.Tests
             {
                 Assert.Equal("@1 nav https://galrotorstudio.fr/" + Config.LangueSysteme() + "/ ok", l.Depart);
                 Lanceur.Attendre(() => Lanceur.Journal.Contains("Profil du navigateur"), "le journal");
-                Assert.Equal(Config.LangueSysteme(), (string)Lanceur.Etat["lang"]);
+                Assert.Equal(Config.LangueSysteme(), (string)Lanceur.EtatEnregistre["lang"]);
                 Assert.Contains("Démarrage. WebView2 ", Lanceur.Journal);
                 Assert.Contains("Programme : ", Lanceur.Journal);
                 Lanceur.Attendre(() => File.Exists(Path.Combine(Lanceur.Donnees, "catalogue.json")), "le catalogue gardé");
@@ -33,14 +33,14 @@ namespace SelviNex.Tests
             {
                 using (var l = new Lanceur())
                     Assert.Equal("@1 nav https://galrotorstudio.fr/fr/ ok", l.Depart);
-                Assert.Equal("fr", (string)Lanceur.Etat["lang"]);
-                Assert.Equal("1.4.0", (string)Lanceur.Etat["produits"]["AUREO"]["version"]);
-                Assert.Equal("", (string)Lanceur.Etat["produits"]["AUREO"]["demo"]);
+                Assert.Equal("fr", (string)Lanceur.EtatEnregistre["lang"]);
+                Assert.Equal("1.4.0", (string)Lanceur.EtatEnregistre["produits"]["AUREO"]["version"]);
+                Assert.Equal("", (string)Lanceur.EtatEnregistre["produits"]["AUREO"]["demo"]);
 
                 // Déjà repris : un ts_data.xml changé n'est plus lu.
                 File.WriteAllText(xml, "<games><game><id>AUREO</id><VersionInstalled>9.9.9</VersionInstalled></game></games>");
                 using (var l = new Lanceur(false)) { }
-                Assert.Equal("1.4.0", (string)Lanceur.Etat["produits"]["AUREO"]["version"]);
+                Assert.Equal("1.4.0", (string)Lanceur.EtatEnregistre["produits"]["AUREO"]["version"]);
             }
             finally { File.Delete(xml); }
         }
@@ -72,8 +72,7 @@ namespace SelviNex.Tests
                     Site.Demarrer();
                     l.Jouer("go https://galrotorstudio.fr/en/");
                     l.Attendre(x => x == "@1 nav https://galrotorstudio.fr/en/ ok");
-                    l.Poster("{\"type\":\"hello\"}");
-                    Assert.Equal("1.0.0", (string)l.Message("state")["products"]["AUREO"]["latest"]);
+                    Assert.Equal("1.0.0", (string)l.Etat()["products"]["AUREO"]["latest"]);
                 }
             }
             finally { Site.Demarrer(); }

@@ -29,8 +29,7 @@ namespace SelviNex.Tests
             using (var l = new Lanceur("--dev"))
             {
                 Assert.Equal("@1 nav https://galrotorstudio.fr/envDev/en/ ok", l.Depart);
-                l.Poster("{\"type\":\"hello\"}");
-                Assert.True((bool)l.Message("state")["trial"]["fx"]);
+                Assert.True((bool)l.Etat()["trial"]["fx"]);
 
                 l.Poster("{\"type\":\"trial.set\",\"key\":\"fx\",\"on\":false}");
                 l.Attendre(x => x == "@1 nav https://galrotorstudio.fr/envDev/en/ ok scripts 1");

@@ -39,7 +39,7 @@ namespace SelviNex.Tests
             fil.Start();
             return travaux;
         }
-        int lues;
+        readonly List<int> nonLues = new List<int>();
         public Form1 Fenetre { get; private set; }
 
         /// <summary>Vide le dossier de données sans démarrer, pour qu'un test y pose ses fichiers d'abord.</summary>
@@ -71,23 +71,29 @@ namespace SelviNex.Tests
         /// <summary>La fin de la première navigation de la vue du site.</summary>
         public readonly string Depart;
 
-        void Recevoir(string ligne) { lock (lignes) { lignes.Add(ligne); Monitor.PulseAll(lignes); } }
+        void Recevoir(string ligne) { lock (lignes) { nonLues.Add(lignes.Count); lignes.Add(ligne); Monitor.PulseAll(lignes); } }
 
         /// <summary>Une ligne du protocole de la page, jouée sur la vue visée.</summary>
         public void Jouer(string ligne) { Page.Executer(ligne); }
 
         public void Poster(string json) { Page.Executer("post " + json); }
 
-        /// <summary>La prochaine ligne de sortie qui convient, après celles déjà lues.</summary>
-        public string Attendre(Func<string, bool> filtre, int ms = 15000)
+        /// <summary>La première ligne de sortie qui convient parmi celles qu'aucune attente n'a encore prises
+        /// (et, avec depuis, parmi celles sorties après la ligne numéro depuis).</summary>
+        public string Attendre(Func<string, bool> filtre, int ms = 15000, int depuis = 0)
         {
             DateTime fin = DateTime.UtcNow.AddMilliseconds(ms);
             lock (lignes)
             {
                 while (true)
                 {
-                    for (; lues < lignes.Count; lues++)
-                        if (filtre(lignes[lues])) return lignes[lues++];
+                    int i = nonLues.FindIndex(x => x >= depuis && filtre(lignes[x]));
+                    if (i >= 0)
+                    {
+                        string l = lignes[nonLues[i]];
+                        nonLues.RemoveAt(i);
+                        return l;
+                    }
                     TimeSpan reste = fin - DateTime.UtcNow;
                     if (reste <= TimeSpan.Zero) throw new TimeoutException("rien d'attendu dans :\n" + string.Join("\n", lignes));
                     Monitor.Wait(lignes, reste);
@@ -95,12 +101,26 @@ namespace SelviNex.Tests
             }
         }
 
-        /// <summary>Le prochain message posté à la page sur la vue 1 dont le type est donné.</summary>
-        public JObject Message(string type, int ms = 15000)
+        /// <summary>Le premier message non pris, posté à la page sur la vue 1, dont le type est donné.</summary>
+        public JObject Message(string type, int ms = 15000, int depuis = 0)
         {
-            string l = Attendre(x => x.StartsWith("@1 post ") && (string)JObject.Parse(x.Substring(8))["type"] == type, ms);
+            string l = Attendre(x => x.StartsWith("@1 post ") && (string)JObject.Parse(x.Substring(8))["type"] == type, ms, depuis);
             return JObject.Parse(l.Substring(8));
         }
+
+        /// <summary>Le nombre de lignes sorties jusqu'ici, pour n'attendre que les suivantes.</summary>
+        public int Marque() { lock (lignes) return lignes.Count; }
+
+        /// <summary>Poste un message et attend la réponse de ce type qui le suit.</summary>
+        public JObject Reponse(string json, string type)
+        {
+            int depuis = Marque();
+            Poster(json);
+            return Message(type, 15000, depuis);
+        }
+
+        /// <summary>L'état que la page reçoit en réponse à hello.</summary>
+        public JObject Etat() { return Reponse("{\"type\":\"hello\"}", "state"); }
 
         /// <summary>Le nombre de lignes déjà sorties qui conviennent.</summary>
         public int Compter(Func<string, bool> filtre) { lock (lignes) return lignes.Count(filtre); }
@@ -109,9 +129,10 @@ namespace SelviNex.Tests
         /// derrière : la page et la fenêtre traitent les messages dans l'ordre.</summary>
         public bool Ignore(string type)
         {
+            int depuis = Marque();
             Poster("{\"type\":\"hello\"}");
             string l = Attendre(x => x.StartsWith("@1 post ") && ((string)JObject.Parse(x.Substring(8))["type"] == type
-                                                              || (string)JObject.Parse(x.Substring(8))["type"] == "state"));
+                                                              || (string)JObject.Parse(x.Substring(8))["type"] == "state"), 15000, depuis);
             return (string)JObject.Parse(l.Substring(8))["type"] == "state";
         }
 
@@ -120,6 +141,47 @@ namespace SelviNex.Tests
         public bool Agrandie { get { return SurFil(() => Fenetre.Bounds == Screen.FromControl(Fenetre).WorkingArea); } }
 
         public T SurFil<T>(Func<T> f) { return (T)Fenetre.Invoke(f); }
+
+        /// <summary>Répond, sur le fil de la fenêtre, à la prochaine boîte de dialogue qui s'ouvre.</summary>
+        public void Repondre(Action<Form> reponse)
+        {
+            Form boite = null;
+            Attendre(() => (boite = SurFil(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible))) != null, "la boîte de dialogue");
+            Fenetre.Invoke(new Action(() => reponse(boite)));
+        }
+
+        /// <summary>Clique le bouton de la prochaine boîte qui porte ce texte (« Yes », « No »).</summary>
+        public void Cliquer(string texte)
+        {
+            Repondre(f => Tous(f).OfType<Button>().First(b => b.Text.Replace("&", "") == texte).PerformClick());
+        }
+
+        /// <summary>Choisit ce dossier dans la prochaine boîte « dossier » (FolderBrowserDialog) et
+        /// la valide : sous Mono, la boîte est une Form dont le champ owner porte le dialogue.</summary>
+        public void ChoisirDossier(string dossier)
+        {
+            Repondre(f =>
+            {
+                var boite = (FolderBrowserDialog)ChampOwner(f);
+                boite.SelectedPath = dossier;
+                f.DialogResult = DialogResult.OK;
+            });
+        }
+
+        static object ChampOwner(Form f)
+        {
+            for (Type t = f.GetType(); t != null; t = t.BaseType)
+            {
+                var champ = t.GetField("owner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                if (champ != null) return champ.GetValue(f);
+            }
+            return null;
+        }
+
+        static IEnumerable<Control> Tous(Control c)
+        {
+            foreach (Control e in c.Controls) { yield return e; foreach (Control d in Tous(e)) yield return d; }
+        }
 
         public static void Attendre(Func<bool> condition, string quoi, int ms = 15000)
         {
@@ -132,7 +194,7 @@ namespace SelviNex.Tests
         }
 
         public static string Journal { get { return File.ReadAllText(Path.Combine(Donnees, "journal_launcher.txt")); } }
-        public static JObject Etat { get { return JObject.Parse(File.ReadAllText(Path.Combine(Donnees, "etat.json"))); } }
+        public static JObject EtatEnregistre { get { return JObject.Parse(File.ReadAllText(Path.Combine(Donnees, "etat.json"))); } }
 
         /// <summary>Le processus de la fenêtre s'est arrêté (Close).</summary>
         public bool Fermee(int ms = 10000) { return fin.WaitOne(ms); }

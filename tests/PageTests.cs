@@ -14,11 +14,12 @@ namespace SelviNex.Tests
         {
             using (var l = new Lanceur())
             {
-                l.Poster("{\"type\":\"hello\",\"dl\":true}");
-                JObject etat = l.Message("state");
+                JObject etat = l.Reponse("{\"type\":\"hello\",\"dl\":true}", "state");
                 Assert.Equal("5.2.0", (string)etat["version"]);
                 Assert.Equal(JTokenType.Null, etat["busy"].Type);
-                Assert.Equal(JTokenType.Null, etat["launcherUpdate"].Type);
+                Assert.Equal("5.3.0", (string)etat["launcherUpdate"]);
+                Assert.Equal("1.2.0", (string)etat["products"]["VELA"]["latest"]);
+                Assert.Equal("soon", (string)etat["products"]["ORBE"]["status"]);
                 Assert.True((bool)etat["downloads"]["every"]);
                 Assert.Equal(JTokenType.Null, etat["trial"].Type);
             }
@@ -70,7 +71,7 @@ namespace SelviNex.Tests
                 // Une page du site dans une autre langue : la vue la suit, le lanceur prend sa langue.
                 l.Jouer("go https://galrotorstudio.fr/es/app/projects");
                 l.Attendre(x => x == "@1 nav https://galrotorstudio.fr/es/app/projects ok");
-                Lanceur.Attendre(() => (string)Lanceur.Etat["lang"] == "es", "la langue de la page");
+                Lanceur.Attendre(() => (string)Lanceur.EtatEnregistre["lang"] == "es", "la langue de la page");
 
                 // AUREO : la vue du site n'y va pas, le panneau s'ouvre avec sa propre vue.
                 l.Jouer("go https://galrotorstudio.fr/aureo.php");

@@ -1,0 +1,73 @@
+#!/usr/bin/env python3
+"""Build step of the site stand-in: makes the product zips under www/TsDocs/files from the sources in
+produits/ (and the Game stand-in's exe), then writes the catalogues www/TsDocs/BDD/launcher.json and
+www/envDev/TsDocs/BDD/launcher_dev.json with their sha256. Its outputs are ignored by git."""
+import hashlib
+import json
+import os
+import shutil
+import sys
+import zipfile
+
+ICI = os.path.dirname(os.path.abspath(__file__))
+RACINE = os.path.dirname(os.path.dirname(ICI))
+FICHIERS = os.path.join(ICI, "www", "TsDocs", "files")
+URL = "https://galrotorstudio.fr/TsDocs/files/"
+JEU = os.path.join(RACINE, "stubs", "Game", "bin", "Debug", "net48", "Game.exe")
+
+
+def zipper(nom, entrees):
+    """entrees: (name in the zip, path on disk); fixed dates so the same sources give the same sum."""
+    chemin = os.path.join(FICHIERS, nom)
+    with zipfile.ZipFile(chemin, "w", zipfile.ZIP_DEFLATED) as z:
+        for dedans, fichier in entrees:
+            info = zipfile.ZipInfo(dedans, (2026, 1, 1, 0, 0, 0))
+            info.compress_type = zipfile.ZIP_DEFLATED
+            with open(fichier, "rb") as f:
+                z.writestr(info, f.read())
+    with open(chemin, "rb") as f:
+        return {"url": URL + nom, "sha256": hashlib.sha256(f.read()).hexdigest()}
+
+
+def arbre(source, prefixe):
+    """Every file under produits/source, named prefixe + its path below source."""
+    base = os.path.join(ICI, "produits", source)
+    for dossier, _, noms in sorted(os.walk(base)):
+        for n in sorted(noms):
+            f = os.path.join(dossier, n)
+            yield prefixe + os.path.relpath(f, base).replace(os.sep, "/"), f
+
+
+def main():
+    if not os.path.isfile(JEU):
+        sys.exit("catalogue.py: build stubs/Game first (" + JEU + " is missing)")
+    shutil.rmtree(FICHIERS, ignore_errors=True)
+    os.makedirs(FICHIERS)
+    complet = zipper("Vela-1.2.0.zip", [("Vela/Vela.exe", JEU)] + list(arbre("Vela", "Vela/")))
+    demo = zipper("Vela-demo-0.9.0.zip", [("Vela_Demo/VelaDemo.exe", JEU)] + list(arbre("Vela_Demo", "Vela_Demo/")))
+    correctifs = []
+    for version in ("1.1.0", "1.2.0"):
+        z = zipper("Vela-patch-%s.zip" % version, list(arbre("correctifs/" + version, "")))
+        correctifs.append(dict(version=version, path="Vela", file="Vela_Patch.dll", **z))
+    lanceur = zipper("SelviNex-5.3.0.zip", list(arbre("launcher", ""))
+                     + [("SelviNex.exe.config", os.path.join(RACINE, "src", "App.config"))])
+    catalogue = {
+        "format": 1,
+        "launcher": dict(version="5.3.0", **lanceur),
+        "products": [
+            {"id": "VELA", "title": "Vela", "status": "available", "folder": "Vela", "exe": "Vela.exe",
+             "version": "1.2.0", "zip": complet, "clean": True, "keep": ["saves", "options.ini"],
+             "patches": correctifs,
+             "demo": {"folder": "Vela_Demo", "exe": "VelaDemo.exe", "version": "0.9.0", "zip": demo}},
+            {"id": "ORBE", "title": "Orbe", "status": "soon", "folder": "Orbe", "exe": "Orbe.exe",
+             "version": "0.1.0"},
+        ],
+    }
+    for chemin in (os.path.join(ICI, "www", "TsDocs", "BDD", "launcher.json"),
+                   os.path.join(ICI, "www", "envDev", "TsDocs", "BDD", "launcher_dev.json")):
+        with open(chemin, "w") as f:
+            json.dump(catalogue, f, indent=2)
+
+
+if __name__ == "__main__":
+    main()
