@@ -48,6 +48,8 @@ namespace SelviNex.Tests
             if (Directory.Exists(Config)) Directory.Delete(Config, true);
             Directory.CreateDirectory(Donnees);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Config, "local"));
+            Installeur.SupprimerDossier(Path.Combine(Racine, "mixamo_converter"));
         }
 
         public Lanceur(params string[] args) : this(true, args) { }
@@ -167,6 +169,47 @@ namespace SelviNex.Tests
                 f.DialogResult = DialogResult.OK;
             });
         }
+
+        /// <summary>Dans la prochaine boîte de fichiers, tape ces chemins et clique ce bouton (« Open »,
+        /// « Save »).</summary>
+        public void ChoisirFichiers(string bouton, params string[] chemins)
+        {
+            Repondre(f =>
+            {
+                Tous(f).First(c => c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown).Text =
+                    chemins.Length == 1 ? chemins[0] : string.Join(" ", chemins.Select(c => "\"" + c + "\""));
+                Tous(f).OfType<Button>().First(b => b.Text.Replace("&", "") == bouton).PerformClick();
+            });
+        }
+
+        /// <summary>Ce que la doublure de l'Explorateur, démarrée par le geste, écrit : sa sortie est celle
+        /// du processus, dirigée un moment vers un fichier.</summary>
+        public static string Explorateur(Action geste)
+        {
+            string fichier = Path.GetTempFileName();
+            Console.Out.Flush();
+            int sauve = dup(1);
+            using (var f = new FileStream(fichier, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            {
+                dup2((int)f.SafeFileHandle.DangerousGetHandle(), 1);
+                try
+                {
+                    geste();
+                    Attendre(() => File.ReadAllText(fichier).Contains("explorer.exe "), "l'Explorateur");
+                }
+                finally
+                {
+                    Console.Out.Flush();
+                    dup2(sauve, 1);
+                    close(sauve);
+                }
+            }
+            return File.ReadAllLines(fichier).First(x => x.StartsWith("explorer.exe "));
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int dup(int fd);
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int dup2(int fd, int cible);
+        [System.Runtime.InteropServices.DllImport("libc")] static extern int close(int fd);
 
         static object ChampOwner(Form f)
         {

@@ -14,19 +14,27 @@ RACINE = os.path.dirname(os.path.dirname(ICI))
 FICHIERS = os.path.join(ICI, "www", "TsDocs", "files")
 URL = "https://galrotorstudio.fr/TsDocs/files/"
 JEU = os.path.join(RACINE, "stubs", "Game", "bin", "Debug", "net48", "Game.exe")
+OUTIL = os.path.join(RACINE, "stubs", "MixamoToUE", "bin", "Debug", "net48", "MixamoToUE.exe")
 
 
-def zipper(nom, entrees):
-    """entrees: (name in the zip, path on disk); fixed dates so the same sources give the same sum."""
+def somme(fichier):
+    with open(fichier, "rb") as f:
+        return hashlib.sha256(f.read()).hexdigest()
+
+
+def zipper(nom, entrees, dossiers=()):
+    """entrees: (name in the zip, path on disk); dossiers: empty folders; fixed dates so the same
+    sources give the same sum."""
     chemin = os.path.join(FICHIERS, nom)
     with zipfile.ZipFile(chemin, "w", zipfile.ZIP_DEFLATED) as z:
+        for dossier in dossiers:
+            z.writestr(zipfile.ZipInfo(dossier, (2026, 1, 1, 0, 0, 0)), b"")
         for dedans, fichier in entrees:
             info = zipfile.ZipInfo(dedans, (2026, 1, 1, 0, 0, 0))
             info.compress_type = zipfile.ZIP_DEFLATED
             with open(fichier, "rb") as f:
                 z.writestr(info, f.read())
-    with open(chemin, "rb") as f:
-        return {"url": URL + nom, "sha256": hashlib.sha256(f.read()).hexdigest()}
+    return {"url": URL + nom, "sha256": somme(chemin)}
 
 
 def arbre(source, prefixe):
@@ -39,8 +47,9 @@ def arbre(source, prefixe):
 
 
 def main():
-    if not os.path.isfile(JEU):
-        sys.exit("catalogue.py: build stubs/Game first (" + JEU + " is missing)")
+    for programme in (JEU, OUTIL):
+        if not os.path.isfile(programme):
+            sys.exit("catalogue.py: build the stand-ins first (" + programme + " is missing)")
     shutil.rmtree(FICHIERS, ignore_errors=True)
     os.makedirs(FICHIERS)
     complet = zipper("Vela-1.2.0.zip", [("Vela/Vela.exe", JEU)] + list(arbre("Vela", "Vela/")))
@@ -51,6 +60,11 @@ def main():
         correctifs.append(dict(version=version, path="Vela", file="Vela_Patch.dll", **z))
     lanceur = zipper("SelviNex-5.3.0.zip", list(arbre("launcher", ""))
                      + [("SelviNex.exe.config", os.path.join(RACINE, "src", "App.config"))])
+    mixamo = zipper("MixamoConverter-2.0.0.zip", list(arbre("mixamo_converter", "mixamo_converter/")),
+                    ["mixamo_converter/IncomingFbx/", "mixamo_converter/OutgoingFbx/"])
+    sdk = os.path.join(ICI, "produits", "outil", "libfbxsdk.dll")
+    outil = zipper("MixamoToUE-tool.zip", [("MixamoToUE.exe", OUTIL), ("libfbxsdk.dll", sdk)])
+    outil["files"] = {"MixamoToUE.exe": somme(OUTIL), "libfbxsdk.dll": somme(sdk)}
     catalogue = {
         "format": 1,
         "launcher": dict(version="5.3.0", **lanceur),
@@ -59,6 +73,9 @@ def main():
              "version": "1.2.0", "zip": complet, "clean": True, "keep": ["saves", "options.ini"],
              "patches": correctifs,
              "demo": {"folder": "Vela_Demo", "exe": "VelaDemo.exe", "version": "0.9.0", "zip": demo}},
+            {"id": "MC", "title": "Mixamo Converter", "status": "available", "open": "mixamo",
+             "folder": "mixamo_converter", "version": "2.0.0", "zip": mixamo, "clean": True,
+             "keep": ["IncomingFbx", "OutgoingFbx"], "tool": outil},
             {"id": "ORBE", "title": "Orbe", "status": "soon", "folder": "Orbe", "exe": "Orbe.exe",
              "version": "0.1.0"},
         ],
