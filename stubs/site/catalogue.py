@@ -7,6 +7,7 @@ import json
 import os
 import shutil
 import sys
+import time
 import zipfile
 
 ICI = os.path.dirname(os.path.abspath(__file__))
@@ -23,14 +24,13 @@ def somme(fichier):
 
 
 def zipper(nom, entrees, dossiers=()):
-    """entrees: (name in the zip, path on disk); dossiers: empty folders; fixed dates so the same
-    sources give the same sum."""
+    """entrees: (name in the zip, path on disk), each dated as its file; dossiers: empty folders."""
     chemin = os.path.join(FICHIERS, nom)
     with zipfile.ZipFile(chemin, "w", zipfile.ZIP_DEFLATED) as z:
         for dossier in dossiers:
             z.writestr(zipfile.ZipInfo(dossier, (2026, 1, 1, 0, 0, 0)), b"")
         for dedans, fichier in entrees:
-            info = zipfile.ZipInfo(dedans, (2026, 1, 1, 0, 0, 0))
+            info = zipfile.ZipInfo(dedans, time.localtime(os.path.getmtime(fichier))[:6])
             info.compress_type = zipfile.ZIP_DEFLATED
             with open(fichier, "rb") as f:
                 z.writestr(info, f.read())
