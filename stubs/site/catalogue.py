@@ -82,6 +82,7 @@ def main():
     }
     for chemin in (os.path.join(ICI, "www", "TsDocs", "BDD", "launcher.json"),
                    os.path.join(ICI, "www", "envDev", "TsDocs", "BDD", "launcher_dev.json")):
+        os.makedirs(os.path.dirname(chemin), exist_ok=True)
         with open(chemin, "w") as f:
             json.dump(catalogue, f, indent=2)
 
