@@ -46,6 +46,21 @@ namespace SelviNex.Tests
         }
 
         [Fact]
+        public void Dev_AffichageNetRelanceLeLanceur()
+        {
+            using (var p = new Processus("--dev"))
+            {
+                p.Ecrire("post {\"type\":\"trial.set\",\"key\":\"sharp\",\"on\":false}");
+                p.Attendre(x => x.StartsWith("@1 post {\"type\":\"trial.restart\""));
+                Assert.True(p.Fini(20000));
+                string donnees = Path.Combine(p.Config, "Galrotor Studio Launcher");
+                Assert.False((bool)JObject.Parse(File.ReadAllText(Path.Combine(donnees, "essai_lenteurs.json")))["sharp"]);
+                // Le nouveau processus lit le réglage : affichage net non.
+                Lanceur.Attendre(() => File.ReadAllText(Path.Combine(donnees, "journal_launcher.txt")).Contains("Démarrage en mode --dev. WebView2 120.0.2210.91 (doublure). Affichage : inconnu. Réglages : affichage net non"), "la relance");
+            }
+        }
+
+        [Fact]
         public void SansDev_ReglagesIgnores()
         {
             using (var l = new Lanceur())
