@@ -35,7 +35,8 @@ namespace SelviNex.Tests
             return l.Reponse("{\"type\":\"ue.check\",\"editor\":\"" + id + "\"}", "ue.project");
         }
 
-        static JObject Envoyer(Lanceur l, Editeur e, string squelette, string dossier, string cible, params string[] noms)
+        /// <summary>Le message ue.send, avec la racine en mouvement.</summary>
+        static string Envoi(Editeur e, string squelette, string dossier, string cible, params string[] noms)
         {
             var m = new JObject
             {
@@ -43,7 +44,12 @@ namespace SelviNex.Tests
                 ["root"] = true, ["names"] = new JArray(noms),
             };
             if (cible != null) m["target"] = cible;
-            return l.Reponse(m.ToString(Newtonsoft.Json.Formatting.None), "ue.done");
+            return m.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        static JObject Envoyer(Lanceur l, Editeur e, string squelette, string dossier, string cible, params string[] noms)
+        {
+            return l.Reponse(Envoi(e, squelette, dossier, cible, noms), "ue.done");
         }
 
         [Fact]
@@ -77,12 +83,7 @@ namespace SelviNex.Tests
                 Chercher(l, a);
                 Verifier(l, a.Id);
                 int depuis = l.Marque();
-                var envoi = new JObject
-                {
-                    ["type"] = "ue.send", ["editor"] = a.Id, ["skeleton"] = Editeur.Squelette, ["folder"] = "/Game/Anims",
-                    ["root"] = true, ["target"] = Editeur.Quinn, ["names"] = new JArray("Walk.UE.fbx", "Absent.UE.fbx", "Run.UE.fbx"),
-                };
-                l.Poster(envoi.ToString(Newtonsoft.Json.Formatting.None));
+                l.Poster(Envoi(a, Editeur.Squelette, "/Game/Anims", Editeur.Quinn, "Walk.UE.fbx", "Absent.UE.fbx", "Run.UE.fbx"));
                 l.Poster("{\"type\":\"ue.check\",\"editor\":\"" + a.Id + "\"}");
                 l.Message("ue.busy", 15000, depuis);
                 Assert.Equal(1, (int)l.Message("ue.file", 15000, depuis)["retargeted"]);
