@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SelviNex.Tests
 {
-    // Job 6 : la mise à jour du lanceur, et ce qui démarre l'Explorateur (job 10, dl.open).
+    // Job 6 : la mise à jour du lanceur.
     public class MiseAJourTests
     {
         [Fact]
@@ -42,17 +42,6 @@ namespace SelviNex.Tests
                 }
             }
             finally { File.WriteAllBytes(zip, vrai); }
-        }
-
-        [Fact]
-        public void DossierDesTelechargements_ExplorateurOuvert()
-        {
-            using (var p = new Processus())
-            {
-                Directory.CreateDirectory(Path.Combine(p.Config, "Downloads"));
-                p.Ecrire("post {\"type\":\"dl.open\"}");
-                p.Attendre(x => x == "explorer.exe " + Path.Combine(p.Config, "Downloads"));
-            }
         }
     }
 }

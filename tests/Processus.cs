@@ -8,12 +8,12 @@ using System.Threading;
 namespace SelviNex.Tests
 {
     /// <summary>Le lanceur comme un utilisateur le démarre (mono SelviNex.exe), dans sa propre copie du
-    /// dossier du programme, pour ce qui finit le processus ou démarre l'Explorateur : sa page est son
+    /// dossier du programme, pour ce qui finit le processus : sa page est son
     /// entrée standard, ses issues sa sortie.</summary>
     public sealed class Processus : IDisposable
     {
         public readonly string Dossier = Path.Combine(Path.GetTempPath(), "selvinex-processus");
-        /// <summary>Son XDG_CONFIG_HOME, et son dossier personnel (Downloads).</summary>
+        /// <summary>Son XDG_CONFIG_HOME.</summary>
         public readonly string Config = Path.Combine(Path.GetTempPath(), "selvinex-processus-config");
         readonly Process p;
         readonly List<string> lignes = new List<string>();
@@ -32,7 +32,6 @@ namespace SelviNex.Tests
                 RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Config;
-            info.EnvironmentVariables["HOME"] = Config;
             info.EnvironmentVariables["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
             p = Process.Start(info);
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lignes) lignes.Add(e.Data); };

@@ -84,6 +84,7 @@ namespace SelviNex.Tests
                 l.ChoisirDossier(c);
                 Assert.Equal(c, (string)l.Message("state", 15000, depuis)["downloads"]["folder"]);
                 Assert.Equal(c, (string)Lanceur.EtatEnregistre["dlDossier"]);
+                Assert.Equal("explorer.exe " + c, Lanceur.Explorateur(() => l.Poster("{\"type\":\"dl.open\"}")));
             }
         }
     }
