@@ -62,6 +62,7 @@ namespace SelviNex
         Button btnMin;
         Button btnMax;
         Button btnFermer;
+        readonly ToolTip bullesAureo = new ToolTip();
         string scriptEssai;
         int listeDemandee;
         string dernierMannequin;
@@ -465,10 +466,19 @@ namespace SelviNex
                 }
                 catch
                 {
+                    // The half-built panel goes, so the next AUREO link builds it again.
+                    panneauAureo.Dispose();
+                    vueAureo = null;
                     OuvrirNavigateur(u);
                     return;
                 }
                 BrancherVueAureo(vueAureo.CoreWebView2);
+            }
+            else if (vueAureo.CoreWebView2 == null)
+            {
+                // A link that arrives while the view initialises waits for the same initialisation.
+                try { await vueAureo.EnsureCoreWebView2Async(env); }
+                catch { OuvrirNavigateur(u); return; }
             }
             panneauAureo.Visible = true;
             panneauAureo.BringToFront();
@@ -601,9 +611,9 @@ namespace SelviNex
         {
             if (btnNavigateur == null) return;
             btnNavigateur.Text = Textes.Get("aureo.browser");
-            new ToolTip().SetToolTip(btnMin, Textes.Get("win.min"));
-            new ToolTip().SetToolTip(btnMax, Textes.Get("win.max"));
-            new ToolTip().SetToolTip(btnFermer, Textes.Get("win.close"));
+            bullesAureo.SetToolTip(btnMin, Textes.Get("win.min"));
+            bullesAureo.SetToolTip(btnMax, Textes.Get("win.max"));
+            bullesAureo.SetToolTip(btnFermer, Textes.Get("win.close"));
         }
 
         Button Bouton(string texte, int largeur)

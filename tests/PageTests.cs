@@ -94,8 +94,9 @@ namespace SelviNex.Tests
         {
             using (var l = new Lanceur())
             {
-                l.Jouer("go https://galrotorstudio.fr/aureo.php");
-                l.Attendre(x => x == "@2 nav https://galrotorstudio.fr/aureo.php ok");
+                // Deux liens AUREO coup sur coup : le second attend la vue que le premier prépare.
+                l.SurFil(() => { l.Jouer("go https://galrotorstudio.fr/aureo.php"); l.Jouer("go https://galrotorstudio.fr/aureo/news"); return 0; });
+                l.Attendre(x => x == "@2 nav https://galrotorstudio.fr/aureo/news ok");
                 l.Jouer("@2 open https://galrotorstudio.fr/aureo/news");
                 l.Attendre(x => x == "@2 window 3");
                 l.Attendre(x => x == "@3 nav https://galrotorstudio.fr/aureo/news ok");
