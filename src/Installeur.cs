@@ -224,10 +224,14 @@ namespace SelviNex
             // Three attempts: at once, then after 2 s, then after 5 s. A success clears derniere.
             foreach (int attente in new[] { 0, 2000, 5000 })
             {
-                annulation.Token.ThrowIfCancellationRequested();
-                if (attente > 0) await Task.Delay(attente, annulation.Token);
-                try { await TelechargerUneFois(id, demo, f.url, fichier); derniere = null; break; }
+                try
+                {
+                    annulation.Token.ThrowIfCancellationRequested();
+                    if (attente > 0) await Task.Delay(attente, annulation.Token);
+                    await TelechargerUneFois(id, demo, f.url, fichier); derniere = null; break;
+                }
                 catch (OperationCanceledException) { throw new ErreurInstallation("cancelled"); }
+                catch (ErreurInstallation) { throw; }
                 catch (Exception ex) { derniere = ex; }
             }
             if (annulation.IsCancellationRequested) throw new ErreurInstallation("cancelled");
@@ -427,7 +431,9 @@ namespace SelviNex
         // un zip coupé en plein vol ne remplace jamais le fichier courant.
         public async Task MettreAJourLauncher(InfoLauncher info)
         {
-            // Setting EnCours makes a product install started meanwhile fail as busy.
+            // One operation at a time, as in Installer. Setting EnCours makes a product install
+            // started meanwhile fail as busy.
+            if (EnCours != null) throw new ErreurInstallation("busy");
             annulation = new CancellationTokenSource();
             EnCours = "LAUNCHER";
             try
