@@ -31,9 +31,9 @@ namespace SelviNex
             // Requests through this shared client fail only after 90 minutes, so a long product
             // download is not cut off by the default 100-second timeout.
             var http = new HttpClient { Timeout = TimeSpan.FromMinutes(90) };
-            // "5.2.0" here, in the WebView2 user agent, in VersionLauncherDisponible and in the
-            // state message must stay the same.
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("SelviNex/5.2.0");
+            // The same Config.Version goes in the WebView2 user agent, in VersionLauncherDisponible
+            // and in the state message.
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("SelviNex/" + Config.Version);
             return http;
         }
         static readonly Color FondBarre = Color.FromArgb(24, 26, 25);
@@ -177,7 +177,7 @@ namespace SelviNex
                 // Both views use this one environment, whose user data folder is under the user's
                 // roaming AppData.
                 env = await Web.CoreWebView2Environment.CreateAsync(null,
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Galrotor Studio Launcher"),
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Config.NomDonnees),
                     null);
                 await vueSite.EnsureCoreWebView2Async(env);
             }
@@ -243,7 +243,7 @@ namespace SelviNex
             r.IsStatusBarEnabled = false;
             r.IsPasswordAutosaveEnabled = false;
             r.IsZoomControlEnabled = true;
-            r.UserAgent = r.UserAgent + " SelviNex/5.2.0";
+            r.UserAgent = r.UserAgent + " SelviNex/" + Config.Version;
             r.IsNonClientRegionSupportEnabled = false;
         }
 
@@ -280,9 +280,9 @@ namespace SelviNex
         {
             InfoLauncher l = catalogue.launcher;
             // An update is offered only when the catalogue gives both a URL and a version that
-            // ComparerVersions ranks above 5.2.0.
+            // ComparerVersions ranks above Config.Version.
             if (l == null || string.IsNullOrEmpty(l.url) || string.IsNullOrEmpty(l.version)
-                || Config.ComparerVersions("5.2.0", l.version) >= 0)
+                || Config.ComparerVersions(Config.Version, l.version) >= 0)
                 return null;
             return l.version;
         }
@@ -1724,7 +1724,7 @@ namespace SelviNex
             Poster(new
             {
                 type = "state",
-                version = "5.2.0",
+                version = Config.Version,
                 busy = occupe ? installeur.EnCours.ToUpperInvariant()
                               : (desinstallation != null ? desinstallation.ToUpperInvariant() : null),
                 busyDemo = occupe ? installeur.EnCoursDemo : desinstallationDemo,

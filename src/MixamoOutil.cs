@@ -140,7 +140,7 @@ namespace SelviNex
         }
         public string DossierOutil
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galrotor Studio Launcher", "outils", "mixamo"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Config.NomDonnees, "outils", "mixamo"); }
         }
         public string Outil { get { return Path.Combine(DossierOutil, "MixamoToUE.exe"); } }
         /// <summary>
