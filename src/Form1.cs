@@ -50,7 +50,7 @@ namespace SelviNex
         Catalogue catalogue = new Catalogue();
         readonly MixamoOutil mixamo = new MixamoOutil();
         readonly Unreal unreal = new Unreal();
-        List<SelviNex.ProjetOuvert> projetsUnreal = new List<SelviNex.ProjetOuvert>();
+        List<ProjetOuvert> projetsUnreal = new List<ProjetOuvert>();
         readonly System.Windows.Forms.Timer minuterieListe = new System.Windows.Forms.Timer { Interval = 300 };
         readonly MesurePages mesureSite = new MesurePages("site");
         readonly MesurePages mesureAureo = new MesurePages("AUREO");
@@ -139,7 +139,7 @@ namespace SelviNex
             if (m.Msg != WM_NCHITTEST || (int)m.Result != 1 || WindowState == FormWindowState.Maximized) return;
             // lParam holds the cursor as two signed 16-bit screen coordinates. The short casts
             // keep negative values, as on a monitor left of or above the primary one.
-            var p = PointToClient(new Point((int)(short)(long)m.LParam, (int)(short)((long)m.LParam >> 16)));
+            var p = PointToClient(new Point((short)(long)m.LParam, (short)((long)m.LParam >> 16)));
             // Corners reach 16 virtual pixels along each edge while the edges are only Bord deep.
             // So a point within Bord of the left side and within 16 of the top still counts as the
             // top-left corner.

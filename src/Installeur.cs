@@ -151,8 +151,7 @@ namespace SelviNex
         {
             string dossier = Config.CheminSur(folder);
             if (dossier == null) throw new ErreurInstallation("unknown", "dossier refusé : " + folder);
-            string zipLocal = await Telecharger(id, demo, zip);
-            string fichier = zipLocal;
+            string fichier = await Telecharger(id, demo, zip);
             // Example: id "aureo" as a demo extracts to "aureo_demo_x". It is emptied first so
             // leftovers from an aborted run are not copied.
             string temp = Path.Combine(DossierTelechargements, Nom(id) + (demo ? "_demo" : "") + "_x");
@@ -186,8 +185,7 @@ namespace SelviNex
         {
             string cible = Config.CheminSur(c.path);
             if (cible == null) throw new ErreurInstallation("unknown", "dossier refusé : " + c.path);
-            string zipLocal = await Telecharger(id, false, new Fichier { url = c.url, sha256 = c.sha256 });
-            string fichier = zipLocal;
+            string fichier = await Telecharger(id, false, new Fichier { url = c.url, sha256 = c.sha256 });
             try
             {
                 Signaler(id, false, "unzip", 100, 0, 0);
@@ -438,8 +436,7 @@ namespace SelviNex
             EnCours = "LAUNCHER";
             try
             {
-                string zipLocal = await Telecharger("LAUNCHER", false, new Fichier { url = info.url, sha256 = info.sha256 });
-                string zip = zipLocal;
+                string zip = await Telecharger("LAUNCHER", false, new Fichier { url = info.url, sha256 = info.sha256 });
                 Signaler("LAUNCHER", false, "unzip", 100, 0, 0);
                 await Task.Run(() =>
                 {

@@ -212,7 +212,7 @@ namespace SelviNex
                 try
                 {
                     FileInfo fi = new FileInfo(src);
-                    if (!fi.Exists || !EstFbx(fi.Name) || fi.Length > TailleMax || Enumerable.Contains(FichiersOutil, fi.Name, StringComparer.OrdinalIgnoreCase)) { erreurs++; continue; }
+                    if (!fi.Exists || !EstFbx(fi.Name) || fi.Length > TailleMax || FichiersOutil.Contains(fi.Name, StringComparer.OrdinalIgnoreCase)) { erreurs++; continue; }
                     // A file already inside IncomingFbx counts as imported without being copied.
                     if (String.Equals(Path.GetFullPath(fi.DirectoryName).TrimEnd('\\'), Path.GetFullPath(Entree).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) { ok++; continue; }
                     string nom = fi.Name, baseName = Path.GetFileNameWithoutExtension(fi.Name), ext = fi.Extension;
@@ -274,8 +274,8 @@ namespace SelviNex
             FileSystemWatcher w = new FileSystemWatcher(dossier) { IncludeSubdirectories = false, NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite };
             // FileSystemWatcher raises events on pool threads, and one file operation can fire
             // several events, so Change subscribers may be called repeatedly off the UI thread.
-            Action<object, FileSystemEventArgs> h = delegate { Action c = Change; if (c != null) c(); };
-            w.Created += new FileSystemEventHandler(h); w.Deleted += new FileSystemEventHandler(h); w.Changed += new FileSystemEventHandler(h);
+            FileSystemEventHandler h = delegate { Action c = Change; if (c != null) c(); };
+            w.Created += h; w.Deleted += h; w.Changed += h;
             w.Renamed += delegate { Action c = Change; if (c != null) c(); };
             w.EnableRaisingEvents = true;
             return w;
