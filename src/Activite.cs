@@ -83,7 +83,7 @@ namespace SelviNex
         /// </summary>
         void Reponse()
         {
-            long delai = servi.ElapsedMilliseconds - System.Threading.Interlocked.Read(ref envoyeA);
+            long delai = montre.ElapsedMilliseconds - System.Threading.Interlocked.Read(ref envoyeA);
             enAttente = false;
             if (delai > AttenteMax) AttenteMax = delai;
             if (note) {
@@ -108,7 +108,7 @@ namespace SelviNex
         /// The one clock for every timestamp. The long fields go through Interlocked because 64-bit
         /// reads are not atomic in a 32-bit process.
         /// </summary>
-        readonly System.Diagnostics.Stopwatch servi = System.Diagnostics.Stopwatch.StartNew();
+        readonly System.Diagnostics.Stopwatch montre = System.Diagnostics.Stopwatch.StartNew();
         System.Windows.Forms.Timer battement;
 
         long envoyeA, dernierBattement;
@@ -134,7 +134,7 @@ namespace SelviNex
             fenetre = f; poignee = f.Handle; Actuel = this;
             battement = new System.Windows.Forms.Timer();
             battement.Interval = Pas;
-            battement.Tick += delegate { System.Threading.Interlocked.Exchange(ref dernierBattement, servi.ElapsedMilliseconds); };
+            battement.Tick += delegate { System.Threading.Interlocked.Exchange(ref dernierBattement, montre.ElapsedMilliseconds); };
             battement.Start();
         }
 
@@ -162,12 +162,12 @@ namespace SelviNex
 
                 if (!enAttente) {
                     enAttente = true;
-                    System.Threading.Interlocked.Exchange(ref envoyeA, servi.ElapsedMilliseconds);
+                    System.Threading.Interlocked.Exchange(ref envoyeA, montre.ElapsedMilliseconds);
                     try { fenetre.BeginInvoke(new Action(Reponse)); } catch { break; }
                     continue;
                 }
 
-                long maintenant = servi.ElapsedMilliseconds;
+                long maintenant = montre.ElapsedMilliseconds;
                 if (!note && maintenant - System.Threading.Interlocked.Read(ref envoyeA) >= Seuil) {
                     note = true;
                     // If the timer ticked within the threshold, the message loop was still

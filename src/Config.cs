@@ -57,7 +57,7 @@ namespace SelviNex
         /// <summary>
         /// Escaped so the base path matches literally inside the patterns.
         /// </summary>
-        static string B { get { return Regex.Escape(Base); } }
+        static string BaseEchappee { get { return Regex.Escape(Base); } }
 
         public static bool EstChezNous(Uri u)
         {
@@ -70,34 +70,34 @@ namespace SelviNex
         {
             // The bare base, or base plus a language optionally followed by "/...". "/fr" and
             // "/fr/x" match, "/frx" does not.
-            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + B + "((fr|en|es)(/.*)?)?$");
+            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + BaseEchappee + "((fr|en|es)(/.*)?)?$");
         }
 
         public static bool EstAureo(Uri u)
         {
-            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + B + "(aureo\\.php$|aureo/)");
+            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + BaseEchappee + "(aureo\\.php$|aureo/)");
         }
 
         public static bool EstPageMixamo(Uri u)
         {
-            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + B + "(fr|en|es)/app/mixamo-converter$");
+            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + BaseEchappee + "(fr|en|es)/app/mixamo-converter$");
         }
 
         public static bool EstPageProjets(Uri u)
         {
-            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + B + "(fr|en|es)/app/projects$");
+            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + BaseEchappee + "(fr|en|es)/app/projects$");
         }
 
         public static bool EstPageConvertisseur(Uri u)
         {
-            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + B + "(fr|en|es)/app/(texture|audio)-converter$");
+            return EstChezNous(u) && Regex.IsMatch(u.AbsolutePath, "^" + BaseEchappee + "(fr|en|es)/app/(texture|audio)-converter$");
         }
 
         public static string LangueDe(Uri u)
         {
             if (!EstSite(u)) return null;
             // Null for the bare base, which has no language segment.
-            Match m = Regex.Match(u.AbsolutePath, "^" + B + "(fr|en|es)(/|$)");
+            Match m = Regex.Match(u.AbsolutePath, "^" + BaseEchappee + "(fr|en|es)(/|$)");
             return m.Success ? m.Groups[1].Value : null;
         }
 

@@ -17,7 +17,7 @@ namespace SelviNex
     internal static class Textes
     {
         // cle -> fr, en, es. Une cle absente s'affiche telle quelle, pour rater bruyamment.
-        static readonly Dictionary<string, string[]> T = new Dictionary<string, string[]>
+        static readonly Dictionary<string, string[]> Traductions = new Dictionary<string, string[]>
         {
             { "aureo.browser",    new[] { "Ouvrir dans le navigateur", "Open in browser", "Abrir en el navegador" } },
             { "win.min",          new[] { "Réduire", "Minimize", "Minimizar" } },
@@ -52,7 +52,7 @@ namespace SelviNex
         {
             string[] t;
             // A missing key also drops the args, so "act.install" misspelt shows only the key.
-            if (!T.TryGetValue(cle, out t)) return cle;
+            if (!Traductions.TryGetValue(cle, out t)) return cle;
             // Any Lang other than "fr" or "es" falls back to English at index 1, so "de" or ""
             // shows English text.
             string s = t[Lang == "fr" ? 0 : (Lang == "es" ? 2 : 1)];

@@ -496,21 +496,21 @@ namespace SelviNex
             if (r.ok && r.data != null)
             {
                 // Skeleton and mesh paths share one ordinal set, so Connu accepts either kind.
-                HashSet<string> touts = new HashSet<string>(StringComparer.Ordinal);
+                HashSet<string> tous = new HashSet<string>(StringComparer.Ordinal);
                 foreach (JToken t in r.data["skeletons"] as JArray ?? new JArray())
-                    if (t.Type == JTokenType.String) touts.Add((string)t);
+                    if (t.Type == JTokenType.String) tous.Add((string)t);
                 List<string[]> lesMaillages = new List<string[]>();
                 foreach (JToken t in r.data["meshes"] as JArray ?? new JArray())
                 {
                     JArray paire = t as JArray;
                     // Malformed pairs are skipped. A non-string skeleton is kept as "".
                     if (paire == null || paire.Count < 2 || paire[0].Type != JTokenType.String) continue;
-                    touts.Add((string)paire[0]);
+                    tous.Add((string)paire[0]);
                     lesMaillages.Add(new[] { (string)paire[0], paire[1].Type == JTokenType.String ? (string)paire[1] : "" });
                 }
                 // This is replaced only on success, so a failed check leaves the previous lists of
                 // this editor in place.
-                connus[ed.id] = touts;
+                connus[ed.id] = tous;
                 maillages[ed.id] = lesMaillages;
             }
             return r;
@@ -521,9 +521,9 @@ namespace SelviNex
         /// </summary>
         public bool Connu(string editeur, string chemin)
         {
-            HashSet<string> touts;
+            HashSet<string> tous;
             // A null editor is looked up as "" so the dictionary never receives a null key.
-            return chemin != null && connus.TryGetValue(editeur ?? "", out touts) && touts.Contains(chemin);
+            return chemin != null && connus.TryGetValue(editeur ?? "", out tous) && tous.Contains(chemin);
         }
 
         /// <summary>
@@ -1043,7 +1043,7 @@ namespace SelviNex
         {
             // CRLF is used if present anywhere, otherwise LF if present, and CRLF for a text with
             // no line break.
-            string fin = texte.Contains("\r\n") ? "\r\n" : (texte.Contains("\n") ? "\n" : "\r\n");
+            string finLigne = texte.Contains("\r\n") ? "\r\n" : (texte.Contains("\n") ? "\n" : "\r\n");
             // Splitting text that ends with a newline leaves a final empty element, so Join puts
             // the newline back.
             List<string> l = texte.Length == 0 ? new List<string>() : Regex.Split(texte, "\r\n|\n").ToList();
@@ -1053,9 +1053,9 @@ namespace SelviNex
             if (debut >= 0)
             {
                 // The section ends at the next line starting with "[", or at the end of the text.
-                int fin2 = l.FindIndex(debut + 1, x => x.TrimStart().StartsWith("["));
-                if (fin2 < 0) fin2 = l.Count;
-                for (int i = debut + 1; i < fin2; i++)
+                int finSection = l.FindIndex(debut + 1, x => x.TrimStart().StartsWith("["));
+                if (finSection < 0) finSection = l.Count;
+                for (int i = debut + 1; i < finSection; i++)
                 {
                     // The key is matched without regard to case, and the value is its first run of
                     // non-space characters. Only the first occurrence in the section is looked at.
@@ -1063,16 +1063,16 @@ namespace SelviNex
                     if (!m.Success) continue;
                     if (string.Equals(m.Groups[1].Value, "True", StringComparison.OrdinalIgnoreCase)) return null;
                     l[i] = "bRemoteExecution=True";
-                    return string.Join(fin, l);
+                    return string.Join(finLigne, l);
                 }
                 // If the section has no key, it is inserted right after the header.
                 l.Insert(debut + 1, "bRemoteExecution=True");
-                return string.Join(fin, l);
+                return string.Join(finLigne, l);
             }
             // With no section, one is appended after a blank line. For example, "A\n" becomes
             // "A\n\n" + header + "\nbRemoteExecution=True\n".
-            string avant = texte.Length == 0 || texte.EndsWith("\n") ? texte : texte + fin;
-            return avant + (texte.Length == 0 ? "" : fin) + SectionPython + fin + "bRemoteExecution=True" + fin;
+            string avant = texte.Length == 0 || texte.EndsWith("\n") ? texte : texte + finLigne;
+            return avant + (texte.Length == 0 ? "" : finLigne) + SectionPython + finLigne + "bRemoteExecution=True" + finLigne;
         }
 
         private static string AvecTabulations(JObject o)
