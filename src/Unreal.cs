@@ -22,15 +22,15 @@ namespace SelviNex
     /// </summary>
     public class Unreal
     {
-        private static readonly IPAddress Groupe = IPAddress.Parse("239.0.0.1");
-        private const string Magie = "ue_py";
-        private const int VersionProtocole = 1;
-        private const int PortGroupe = 6766;
         /// <summary>
         /// The group address, port, magic and protocol version must match what the editors use.
         /// Replies with another magic are dropped, but the version is only sent and never checked
         /// on replies.
         /// </summary>
+        private static readonly IPAddress Groupe = IPAddress.Parse("239.0.0.1");
+        private const string Magie = "ue_py";
+        private const int VersionProtocole = 1;
+        private const int PortGroupe = 6766;
         public const string DossierReciblage = "/Game/GalrotorStudio/Retarget";
 
         private const string SectionPython = "[/Script/PythonScriptPlugin.PythonScriptPluginSettings]";
@@ -1059,20 +1059,20 @@ namespace SelviNex
                 {
                     // The key is matched without regard to case, and the value is its first run of
                     // non-space characters. Only the first occurrence in the section is looked at.
-                    Match m = Regex.Match(l[i], "^\\s*bRemoteExecution\\s*=\\s*(\\S*)", RegexOptions.IgnoreCase);
+                    Match m = Regex.Match(l[i], "^\\s*" + ClePython + "\\s*=\\s*(\\S*)", RegexOptions.IgnoreCase);
                     if (!m.Success) continue;
                     if (string.Equals(m.Groups[1].Value, "True", StringComparison.OrdinalIgnoreCase)) return null;
-                    l[i] = "bRemoteExecution=True";
+                    l[i] = ClePython + "=True";
                     return string.Join(finLigne, l);
                 }
                 // If the section has no key, it is inserted right after the header.
-                l.Insert(debut + 1, "bRemoteExecution=True");
+                l.Insert(debut + 1, ClePython + "=True");
                 return string.Join(finLigne, l);
             }
             // With no section, one is appended after a blank line. For example, "A\n" becomes
             // "A\n\n" + header + "\nbRemoteExecution=True\n".
             string avant = texte.Length == 0 || texte.EndsWith("\n") ? texte : texte + finLigne;
-            return avant + (texte.Length == 0 ? "" : finLigne) + SectionPython + finLigne + "bRemoteExecution=True" + finLigne;
+            return avant + (texte.Length == 0 ? "" : finLigne) + SectionPython + finLigne + ClePython + "=True" + finLigne;
         }
 
         private static string AvecTabulations(JObject o)
