@@ -483,7 +483,6 @@ namespace SelviNex
             panneauAureo.Visible = true;
             panneauAureo.BringToFront();
             vueSite.Visible = false;
-            // Plain aureo.php keeps the page already open in the view.
             Uri actuelle = vueAureo.Source;
             // Plain aureo.php with no query counts as a home request and keeps whatever AUREO page
             // is already open. Any other address, or a view not yet on AUREO, navigates.
